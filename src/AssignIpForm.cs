@@ -607,7 +607,7 @@ namespace SolteRia
                             DialogResult answer;
                             using (Form dialog = Form1.CreateConnectionRepairDialog(mainForm.Icon,
                                 "Remove saved connection information?", reason, new[] { ip.ToString() }, details, true,
-                                new[] { repair.Mapping }, true))
+                                new[] { repair.Mapping }))
                             {
                                 answer = dialog.ShowDialog(mainForm);
                             }

@@ -447,6 +447,12 @@ namespace SolteRia
             return Info ?? "?";
         }
 
+        /// <summary>
+        /// True for the Info that HTTP identification gives a device in its firmware loader.
+        /// </summary>
+        internal static bool IsFirmwareLoaderInfo(string info) =>
+            string.Equals(info?.Trim(), "Firmware loader", StringComparison.OrdinalIgnoreCase);
+
         internal static int IdentificationPriority(string method) =>
             method switch
             {

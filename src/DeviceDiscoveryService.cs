@@ -172,7 +172,7 @@ namespace SolteRia
         /// <summary>
         /// Configures the IP address of a Lantronix device.
         /// </summary>
-        public async Task<(bool success, string message, bool allowArpFallback, bool allowElevation)> SendLantronixSetIpAsync(
+        public async Task<(bool success, string message, bool usedTrick, bool looksLikeReboot)> SendLantronixSetIpAsync(
             System.Net.NetworkInformation.PhysicalAddress mac,
             System.Net.IPAddress ip,
             System.Net.IPAddress mask,
@@ -333,7 +333,7 @@ namespace SolteRia
         {
             try
             {
-                await item.InitializeAsync(isUpdate: false);
+                await item.InitializeAsync(false);
                 DeviceDiscovered?.Invoke(item, false); // Signal manual refresh UI
             }
             catch (Exception ex)

@@ -20,7 +20,7 @@ namespace SolteRia
             _writer = writer;
         }
 
-        public static DeviceOperationLogger Begin(string operation, IEnumerable<KeyValuePair<string, string>> details = null)
+        public static DeviceOperationLogger Begin(string operation, params KeyValuePair<string, string>[] details)
         {
             try
             {

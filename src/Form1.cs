@@ -1171,7 +1171,7 @@ namespace SolteRia
             return await _discoveryService.SendSetIpBroadcastAsync(mac, ip, mask);
         }
 
-        public async Task<(bool success, string message, bool rebooting)> SendLantronixSetIP(
+        public async Task<(bool success, string message, bool sentButNotVerifiable)> SendLantronixSetIP(
             UdpClient udpClient, PhysicalAddress mac, IPAddress ip, IPAddress mask,
             IPAddress gateway = null, IPAddress currentIp = null)
         {

@@ -265,7 +265,7 @@ namespace SolteRia
         /// neither entry left, so a helper that exits 0 while an entry remains still reports
         /// failure. Exceptions become a false result carrying their message.
         /// </summary>
-        internal static Task<(bool Success, string Message)> RepairAsync(TargetArpRepairRequest request)
+        internal static Task<(bool success, string message)> RepairAsync(TargetArpRepairRequest request)
         {
             return Task.Run(async () =>
             {
