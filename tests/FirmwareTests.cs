@@ -74,7 +74,23 @@ namespace SolteRia.Tests
                             .Invoke(form, null);
                         timer.Start();
                     };
-                    Application.Run(form);
+                    // Mono's WindowsFormsSynchronizationContext posts every await continuation to
+                    // one static control, made on the thread that first made a window. xunit may run
+                    // this test on another thread than an earlier UI test, and then StartUpload's
+                    // continuations wait forever; a control of this thread takes them meanwhile.
+                    FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
+                    object firstControl = invokeControl?.GetValue(null);
+                    var control = new Control();
+                    control.CreateControl();
+                    invokeControl?.SetValue(null, control);
+                    try
+                    {
+                        Application.Run(form);
+                    }
+                    finally
+                    {
+                        invokeControl?.SetValue(null, firstControl);
+                    }
                     Assert.Equal(succeeded, form.UploadSucceeded);
                 }
             }
