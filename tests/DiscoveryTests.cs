@@ -54,25 +54,28 @@ namespace SolteRia.Tests
 
         private static void RunMainWindow(Func<Form1, Task> body)
         {
-            Exception failure = null;
-            using (var form = new Form1())
+            UiThread.Run(() =>
             {
-                form.Shown += async delegate
+                Exception failure = null;
+                using (var form = new Form1())
                 {
-                    try
+                    form.Shown += async delegate
                     {
-                        await body(form);
-                    }
-                    catch (Exception ex)
-                    {
-                        failure = ex;
-                    }
-                    form.Close();
-                };
-                Application.Run(form);
-            }
-            if (failure != null)
-                ExceptionDispatchInfo.Capture(failure).Throw();
+                        try
+                        {
+                            await body(form);
+                        }
+                        catch (Exception ex)
+                        {
+                            failure = ex;
+                        }
+                        form.Close();
+                    };
+                    Application.Run(form);
+                }
+                if (failure != null)
+                    ExceptionDispatchInfo.Capture(failure).Throw();
+            });
         }
 
         /// <summary>

@@ -47,52 +47,39 @@ namespace SolteRia.Tests
             string status = null;
             try
             {
-                using (var form = new FirmwareUpdateForm(null, "192.168.50.10", "02-11-22-33-44-55"))
-                using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+                UiThread.Run(() =>
                 {
-                    timer.Tick += delegate
+                    using (var form = new FirmwareUpdateForm(null, "192.168.50.10", "02-11-22-33-44-55"))
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
                     {
-                        foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
+                        timer.Tick += delegate
                         {
-                            if (open != form && open.Visible)
+                            foreach (Form open in new List<Form>(Application.OpenForms.Cast<Form>()))
                             {
-                                boxes.Add(open.Text);
-                                open.DialogResult = DialogResult.Yes;
+                                if (open != form && open.Visible)
+                                {
+                                    boxes.Add(open.Text);
+                                    open.DialogResult = DialogResult.Yes;
+                                }
                             }
-                        }
-                        if (!(bool)Field(form, "_uploadInProgress"))
+                            if (!(bool)Field(form, "_uploadInProgress"))
+                            {
+                                status = ((Label)Field(form, "lblStatus")).Text;
+                                form.Close();
+                            }
+                        };
+                        form.Shown += delegate
                         {
-                            status = ((Label)Field(form, "lblStatus")).Text;
-                            form.Close();
-                        }
-                    };
-                    form.Shown += delegate
-                    {
-                        form.GetType().GetField("_selectedFilePath", BindingFlags.Instance | BindingFlags.NonPublic)
-                            .SetValue(form, "firmware.pap");
-                        form.GetType().GetMethod("StartUpload", BindingFlags.Instance | BindingFlags.NonPublic)
-                            .Invoke(form, null);
-                        timer.Start();
-                    };
-                    // Mono's WindowsFormsSynchronizationContext posts every await continuation to
-                    // one static control, made on the thread that first made a window. xunit may run
-                    // this test on another thread than an earlier UI test, and then StartUpload's
-                    // continuations wait forever; a control of this thread takes them meanwhile.
-                    FieldInfo invokeControl = typeof(WindowsFormsSynchronizationContext).GetField("invoke_control", BindingFlags.Static | BindingFlags.NonPublic);
-                    object firstControl = invokeControl?.GetValue(null);
-                    var control = new Control();
-                    control.CreateControl();
-                    invokeControl?.SetValue(null, control);
-                    try
-                    {
+                            form.GetType().GetField("_selectedFilePath", BindingFlags.Instance | BindingFlags.NonPublic)
+                                .SetValue(form, "firmware.pap");
+                            form.GetType().GetMethod("StartUpload", BindingFlags.Instance | BindingFlags.NonPublic)
+                                .Invoke(form, null);
+                            timer.Start();
+                        };
                         Application.Run(form);
+                        Assert.Equal(succeeded, form.UploadSucceeded);
                     }
-                    finally
-                    {
-                        invokeControl?.SetValue(null, firstControl);
-                    }
-                    Assert.Equal(succeeded, form.UploadSucceeded);
-                }
+                });
             }
             finally
             {

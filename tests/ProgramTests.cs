@@ -12,15 +12,18 @@ namespace SolteRia.Tests
         public void MainWindowOpensWithItsTitle()
         {
             string title = null;
-            using (var form = new Form1())
+            UiThread.Run(() =>
             {
-                form.Shown += delegate
+                using (var form = new Form1())
                 {
-                    title = form.Text;
-                    form.Close();
-                };
-                Application.Run(form);
-            }
+                    form.Shown += delegate
+                    {
+                        title = form.Text;
+                        form.Close();
+                    };
+                    Application.Run(form);
+                }
+            });
 
             Assert.StartsWith("SolteRia 1.0", title);
         }

@@ -43,22 +43,25 @@ namespace SolteRia.Tests
         /// </summary>
         private static void RunForm1(Action<Form1> act)
         {
-            Exception failure = null;
-            using (var form = new Form1())
+            UiThread.Run(() =>
             {
-                form.Shown += delegate
+                Exception failure = null;
+                using (var form = new Form1())
                 {
-                    form.BeginInvoke(new Action(() =>
+                    form.Shown += delegate
                     {
-                        try { act(form); }
-                        catch (Exception e) { failure = e; }
-                        form.Close();
-                    }));
-                };
-                Application.Run(form);
-            }
-            if (failure != null)
-                throw failure;
+                        form.BeginInvoke(new Action(() =>
+                        {
+                            try { act(form); }
+                            catch (Exception e) { failure = e; }
+                            form.Close();
+                        }));
+                    };
+                    Application.Run(form);
+                }
+                if (failure != null)
+                    throw failure;
+            });
         }
 
         [Fact]
