@@ -26,24 +26,27 @@ namespace SolteRia.Tests
         {
             var listener = Listen("127.0.0.2", 9999);
             string received = null;
-            using (var form = new Form1())
-            using (var context = new ApplicationContext())
-            using (var timer = new System.Windows.Forms.Timer { Interval = 1 })
+            UiThread.Run(() =>
             {
-                timer.Tick += async delegate
+                using (var form = new Form1())
+                using (var context = new ApplicationContext())
+                using (var timer = new System.Windows.Forms.Timer { Interval = 1 })
                 {
-                    timer.Stop();
-                    var peer = PlaySetupMenuAsync(listener, Banner, ResetMenu);
-                    Task reset = form.ResetDeviceToFactoryDefaultsAsync("127.0.0.2", "00-20-4A-01-02-03");
-                    received = (await peer).Received;
-                    // The user closes the progress window with its close box while the device restarts.
-                    ((Form)Application.OpenForms.OfType<FactoryResetProgressForm>().Single()).Close();
-                    await reset;
-                    context.ExitThread();
-                };
-                timer.Start();
-                Application.Run(context);
-            }
+                    timer.Tick += async delegate
+                    {
+                        timer.Stop();
+                        var peer = PlaySetupMenuAsync(listener, Banner, ResetMenu);
+                        Task reset = form.ResetDeviceToFactoryDefaultsAsync("127.0.0.2", "00-20-4A-01-02-03");
+                        received = (await peer).Received;
+                        // The user closes the progress window with its close box while the device restarts.
+                        ((Form)Application.OpenForms.OfType<FactoryResetProgressForm>().Single()).Close();
+                        await reset;
+                        context.ExitThread();
+                    };
+                    timer.Start();
+                    Application.Run(context);
+                }
+            });
             listener.Stop();
 
             Assert.Equal("\r\n7\r\n9\r\n", received);
