@@ -104,11 +104,14 @@ namespace SolteRia.Tests
             var manager = new SettingsManager();
             manager.Load();
             Assert.Equal(10000, manager.GetRefreshInterval());
-            using (var form = new Form())
+            UiThread.Run(() =>
             {
-                manager.ApplyWindowPosition(form);
-                Assert.Equal(FormStartPosition.WindowsDefaultLocation, form.StartPosition);
-            }
+                using (var form = new Form())
+                {
+                    manager.ApplyWindowPosition(form);
+                    Assert.Equal(FormStartPosition.WindowsDefaultLocation, form.StartPosition);
+                }
+            });
 
             File.Delete(file);
             Assert.False(manager.OpenInEditor());
