@@ -215,24 +215,27 @@ namespace SolteRia
         }
 
         /// <summary>
-        /// Waits for the operation; when the time runs out or the token is cancelled, closes the
-        /// connection (which ends the operation) and throws TimeoutException or
-        /// OperationCanceledException. A fault of the operation itself is rethrown.
+        /// Waits for the operation through NetworkTask; when the time runs out or the token is
+        /// cancelled, closes the connection (which ends the operation) and throws TimeoutException
+        /// or OperationCanceledException. A fault of the operation itself is rethrown.
         /// </summary>
         private static async Task WithTimeoutAsync(Task operation, int timeoutMs, TcpClient client, CancellationToken cancellationToken, string step)
         {
-            using (var delayCancellation = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken))
+            using (cancellationToken.Register(client.Close))
             {
-                if (await Task.WhenAny(operation, Task.Delay(timeoutMs, delayCancellation.Token)) != operation)
+                bool inTime;
+                try
                 {
-                    client.Close();
-                    _ = operation.ContinueWith(t => t.Exception, TaskContinuationOptions.OnlyOnFaulted);
-                    cancellationToken.ThrowIfCancellationRequested();
-                    throw new TimeoutException("The device did not answer within " + timeoutMs + " ms (" + step + ").");
+                    inTime = await NetworkTask.WaitWithTimeoutAsync(operation, timeoutMs, client.Close, step);
                 }
-                delayCancellation.Cancel();
+                catch (Exception) when (cancellationToken.IsCancellationRequested)
+                {
+                    throw new OperationCanceledException(cancellationToken);
+                }
+                cancellationToken.ThrowIfCancellationRequested();
+                if (!inTime)
+                    throw new TimeoutException("The device did not answer within " + timeoutMs + " ms (" + step + ").");
             }
-            await operation;
         }
 
         private sealed class Reservation : IDisposable
