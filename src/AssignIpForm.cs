@@ -123,6 +123,8 @@ namespace SolteRia
             countdownTimer = new System.Windows.Forms.Timer();
             countdownTimer.Interval = 1000;
             countdownTimer.Tick += CountdownTimer_Tick;
+            // Stops a running countdown so that its action never runs on a closed dialog.
+            this.FormClosed += (s, e) => countdownTimer.Stop();
 
             this.Shown += MeShown;
             btnAssign.Click += BtnAssign_Click;
@@ -1123,17 +1125,18 @@ namespace SolteRia
         }
 
         /// <summary>
-        /// Returns the mask typed in txtMask when it parses as an IP address, otherwise the
-        /// selected interface's mask, and null on any exception.
+        /// Returns the selected interface's mask, otherwise the mask typed in txtMask when it parses
+        /// as an IP address, and null on any exception.
         /// </summary>
         private IPAddress GetLocalSubnetMask()
         {
             try
             {
-                if (IPAddress.TryParse(txtMask.Text.Replace(" ", ""), out IPAddress mask))
+                IPAddress localMask = mainForm?.GetSelectedNetworkInterfaceIPv4Mask();
+                if (localMask == null && IPAddress.TryParse(txtMask.Text.Replace(" ", ""), out IPAddress mask))
                     return mask;
 
-                return mainForm?.GetSelectedNetworkInterfaceIPv4Mask();
+                return localMask;
             }
             catch { return null; }
         }

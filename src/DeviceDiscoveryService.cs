@@ -324,7 +324,8 @@ namespace SolteRia
                 }
                 catch (SocketException ex)
                 {
-                    SocketError?.Invoke(ex.Message);
+                    if (ex.SocketErrorCode != System.Net.Sockets.SocketError.TimedOut)
+                        SocketError?.Invoke(ex.Message);
                 }
             }
         }

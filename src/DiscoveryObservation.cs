@@ -98,7 +98,7 @@ namespace SolteRia
         static ArpEntryState ReadState(IPAddress ip, int index, Dictionary<string, PhysicalAddress> persistent = null)
         {
             var state = new ArpEntryState();
-            if (Lantronix.ArpHelper.TryGetArpEntry(ip, index, out PhysicalAddress active, out bool dynamic)) { state.ActiveMac = FormatMac(active); state.ActiveStatic = dynamic; }
+            if (Lantronix.ArpHelper.TryGetArpEntry(ip, index, out PhysicalAddress active, out bool isStatic)) { state.ActiveMac = FormatMac(active); state.ActiveStatic = isStatic; }
             if ((persistent ?? Lantronix.ArpHelper.GetPersistentEntries(index)).TryGetValue(ip.ToString(), out PhysicalAddress stored)) state.PersistentMac = FormatMac(stored);
             return state;
         }

@@ -764,8 +764,9 @@ namespace SolteRia
             _confirmCountdown = 5;
             btnConfirmYes.Text = $"Yes ({_confirmCountdown})";
 
-            // A new timer each time the overlay opens; HideConfirmOverlay and the final tick both
-            // dispose it.
+            // A new timer each time the overlay opens; HideConfirmOverlay, the final tick and a
+            // second opening dispose it.
+            _confirmTimer?.Dispose();
             _confirmTimer = new System.Windows.Forms.Timer();
             _confirmTimer.Interval = 1000;
             _confirmTimer.Tick += ConfirmTimer_Tick;
@@ -1347,7 +1348,7 @@ namespace SolteRia
 
             Color color = level switch
             {
-                FwLogLevel.Error => ColorNormal,
+                FwLogLevel.Error => ColorError,
                 FwLogLevel.Success => ColorSuccess,
                 _ => ColorNormal
             };

@@ -1013,6 +1013,7 @@ namespace SolteRia
                 e.Graphics.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
                 e.Graphics.DrawImage(sortImage, new Rectangle(x, y, imgWidth, imgHeight));
             }
+            sortImage?.Dispose();
 
             e.Handled = true;
         }

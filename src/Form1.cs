@@ -720,8 +720,6 @@ namespace SolteRia
 
             // Add handler for form shown to set focus
             Shown += Form1_Shown;
-            //Add handler for form closing
-            FormClosing += Form1_FormClosing;
 
             // Add paint event handler for manual borders
             dataGridView1.Paint += dataGridView1_Paint;
@@ -1829,6 +1827,7 @@ namespace SolteRia
 
         private string GetSelectedNetworkInterfaceMask()
         {
+            if (selectedInterface == null) return string.Empty;
             foreach (var addr in selectedInterface.GetIPProperties().UnicastAddresses)
             {
                 if (addr.Address.AddressFamily == AddressFamily.InterNetwork)

@@ -71,7 +71,7 @@ namespace SolteRia
 
             warningPanel.Controls.Add(lbl);
             this.Controls.Add(warningPanel);
-            this.Controls.SetChildIndex(warningPanel, 0);
+            this.Controls.SetChildIndex(_table, 0);
         }
 
         private void InitializeBaseUi(string interfaceName)
@@ -291,6 +291,7 @@ namespace SolteRia
 
                     var tt = new ToolTip();
                     tt.SetToolTip(lnkValue, "Click to copy value to clipboard");
+                    Disposed += (s, e) => tt.Dispose();
                     lnkValue.Click += (s, e) =>
                     {
                         try { Clipboard.SetText((s as LinkLabel)?.Tag as string ?? string.Empty); } catch { }

@@ -3,10 +3,12 @@
  * answering in the device namespace. Rows are read as "IP MAC Info", the IP without its padding.
  */
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Runtime.ExceptionServices;
+using System.Threading;
 using System.Threading.Tasks;
 using System.Windows.Forms;
 using Xunit;
@@ -50,6 +52,20 @@ namespace SolteRia.Tests
             }
 
             Assert.Equal(new[] { "192.168.50.44 02-10-00-00-00-02 Valve (1234/0001)" }, rows);
+        }
+
+        [Fact]
+        public void IdleListenerReportsNoSocketError()
+        {
+            var errors = new List<string>();
+            using (var service = new DeviceDiscoveryService())
+            {
+                service.SocketError += errors.Add;
+                Assert.True(service.Initialize(IPAddress.Loopback, "lo"));
+                Thread.Sleep(DeviceDiscoveryService.UDP_RECEIVE_TIMEOUT + 1000);
+            }
+
+            Assert.Empty(errors);
         }
 
         private static void RunMainWindow(Func<Form1, Task> body)

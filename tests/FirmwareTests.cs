@@ -91,6 +91,52 @@ namespace SolteRia.Tests
         }
 
         [Fact]
+        public void SecondUploadClickRestartsTheCountdownWithoutFailing()
+        {
+            var failures = new List<Exception>();
+            string yesText = null;
+            bool yesEnabled = false;
+            ThreadExceptionEventHandler record = (sender, e) => failures.Add(e.Exception);
+            Application.ThreadException += record;
+            try
+            {
+                UiThread.Run(() =>
+                {
+                    using (var form = new FirmwareUpdateForm(null, "192.168.50.10", "02-11-22-33-44-55"))
+                    using (var timer = new System.Windows.Forms.Timer { Interval = 7000 })
+                    {
+                        timer.Tick += delegate
+                        {
+                            var yes = (Button)Field(form, "btnConfirmYes");
+                            yesText = yes.Text;
+                            yesEnabled = yes.Enabled;
+                            form.Close();
+                        };
+                        form.Shown += delegate
+                        {
+                            form.GetType().GetField("_selectedFilePath", BindingFlags.Instance | BindingFlags.NonPublic)
+                                .SetValue(form, "firmware.pap");
+                            var upload = (Button)Field(form, "btnUpload");
+                            upload.Enabled = true;
+                            upload.PerformClick();
+                            upload.PerformClick();
+                            timer.Start();
+                        };
+                        Application.Run(form);
+                    }
+                });
+            }
+            finally
+            {
+                Application.ThreadException -= record;
+            }
+
+            Assert.Empty(failures);
+            Assert.Equal("Yes", yesText);
+            Assert.True(yesEnabled);
+        }
+
+        [Fact]
         public async Task UploaderReadsOutputLinesAndTakesTheExitCodeWithoutResultCode()
         {
             string exe = Path.Combine(Path.GetTempPath(), "hf-uploader-" + Guid.NewGuid(), "LordeNia.exe");

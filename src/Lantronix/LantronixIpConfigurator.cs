@@ -191,7 +191,7 @@ namespace SolteRia.Lantronix
                         {
                             TimeSpan remaining = end - DateTime.UtcNow;
                             if (remaining <= TimeSpan.Zero) break;
-                            udp.Client.ReceiveTimeout = (int)remaining.TotalMilliseconds;
+                            udp.Client.ReceiveTimeout = (int)Math.Ceiling(remaining.TotalMilliseconds);
                             var ep = new IPEndPoint(IPAddress.Any, 0);
                             try
                             {
@@ -238,7 +238,7 @@ namespace SolteRia.Lantronix
                     {
                         TimeSpan remaining = end - DateTime.UtcNow;
                         if (remaining <= TimeSpan.Zero) break;
-                        udp.Client.ReceiveTimeout = (int)remaining.TotalMilliseconds;
+                        udp.Client.ReceiveTimeout = (int)Math.Ceiling(remaining.TotalMilliseconds);
                         var ep = new IPEndPoint(IPAddress.Any, 0);
                         try
                         {
@@ -349,7 +349,7 @@ namespace SolteRia.Lantronix
                     {
                         TimeSpan remaining = end - DateTime.UtcNow;
                         if (remaining <= TimeSpan.Zero) break;
-                        udp.Client.ReceiveTimeout = (int)remaining.TotalMilliseconds;
+                        udp.Client.ReceiveTimeout = (int)Math.Ceiling(remaining.TotalMilliseconds);
                         var ep = new IPEndPoint(IPAddress.Any, 0);
                         try
                         {
@@ -467,7 +467,7 @@ namespace SolteRia.Lantronix
         /// 2. Re-discovers device by MAC and tries again if first attempt failed.
         /// 3. Does NOT use ARP trick (that's handled elsewhere).
         /// </summary>
-        public static async Task<(bool success, string message, bool needsArpTrick)> ConfigureLantronixIpAsync(
+        public static async Task<(bool success, string message, bool sentButNotVerifiable)> ConfigureLantronixIpAsync(
             PhysicalAddress mac,
             IPAddress currentIp,
             IPAddress newIp,
@@ -802,8 +802,8 @@ namespace SolteRia.Lantronix
         /// <param name="gateway">New gateway address.</param>
         /// <param name="allowArpTrick">Whether ARP trick is allowed.</param>
         /// <param name="allowElevation">Whether UAC elevation is allowed.</param>
-        /// <returns>Tuple of (success, message, ipWasForced, arpTrickUsed).</returns>
-        public static async Task<(bool success, string message, bool ipWasForced, bool arpTrickUsed)>
+        /// <returns>Tuple of (success, message, ipWasForced, sentButNotVerifiable).</returns>
+        public static async Task<(bool success, string message, bool ipWasForced, bool sentButNotVerifiable)>
             ConfigureLantronixIpWithFallbackAsync(
                 PhysicalAddress mac,
                 IPAddress currentIp,
@@ -832,7 +832,7 @@ namespace SolteRia.Lantronix
 
             if (unicastResult.success)
             {
-                return (true, unicastResult.message, false, unicastResult.needsArpTrick);
+                return (true, unicastResult.message, false, unicastResult.sentButNotVerifiable);
             }
 
             // Fallback to ARP trick only when:
