@@ -126,7 +126,7 @@ namespace SolteRia
             // Stops a running countdown so that its action never runs on a closed dialog.
             this.FormClosed += (s, e) => countdownTimer.Stop();
 
-            this.Shown += MeShown;
+            this.Shown += AssignIpForm_Shown;
             btnAssign.Click += BtnAssign_Click;
             btnCloseNow.Click += BtnCloseNow_Click;
             this.KeyDown += AssignIpForm_KeyDown;
@@ -158,7 +158,7 @@ namespace SolteRia
         /// <summary>
         /// Puts the caret in the IP box once the dialog is first shown.
         /// </summary>
-        private void MeShown(object sender, EventArgs e)
+        private void AssignIpForm_Shown(object sender, EventArgs e)
         {
             txtIpAddress.Focus();
         }
@@ -405,14 +405,14 @@ namespace SolteRia
 
             // Spaces are stripped from all inputs first. MAC separators are removed next, so
             // 00:80:a3:46:df:ea becomes 0080A346DFEA before parsing.
-            string macATmp = txtMacAddress.Text.Replace(" ", "");
-            string ipATmp = txtIpAddress.Text.Replace(" ", "");
-            string maskATmp = txtMask.Text.Replace(" ", "");
+            string macText = txtMacAddress.Text.Replace(" ", "");
+            string ipText = txtIpAddress.Text.Replace(" ", "");
+            string maskText = txtMask.Text.Replace(" ", "");
 
-            macATmp = macATmp.Replace(":", "").Replace("-", "").ToUpperInvariant();
+            macText = macText.Replace(":", "").Replace("-", "").ToUpperInvariant();
 
             PhysicalAddress mac;
-            try { mac = PhysicalAddress.Parse(macATmp); }
+            try { mac = PhysicalAddress.Parse(macText); }
             catch (FormatException)
             {
                 UpdateStepState(ProcessStep.Validation, StepState.Failed, "Invalid MAC address");
@@ -425,7 +425,7 @@ namespace SolteRia
             }
 
             IPAddress ip;
-            if (!IPAddress.TryParse(ipATmp, out ip))
+            if (!IPAddress.TryParse(ipText, out ip))
             {
                 UpdateStepState(ProcessStep.Validation, StepState.Failed, "Invalid IP address");
                 lblStatus.Text = "Please enter a valid IP address.";
@@ -438,7 +438,7 @@ namespace SolteRia
 
             IPAddress mask;
             // The third out value is discarded; only the parsed mask is kept.
-            if (!IPv4NetworkValidator.TryParseSubnetMask(maskATmp, out mask, out _))
+            if (!IPv4NetworkValidator.TryParseSubnetMask(maskText, out mask, out _))
             {
                 UpdateStepState(ProcessStep.Validation, StepState.Failed, "Invalid network mask");
                 lblStatus.Text = "Please enter a valid network mask.";
@@ -982,17 +982,17 @@ namespace SolteRia
             switch (level)
             {
                 case StatusLevel.Success:
-                    lblStatus.ForeColor = ColorTranslator.FromHtml("#0E8948");
+                    lblStatus.ForeColor = ColorCompleted;
                     break;
                 case StatusLevel.Error:
-                    lblStatus.ForeColor = ColorTranslator.FromHtml("#8F0A14");
+                    lblStatus.ForeColor = ColorFailed;
                     break;
                 default:
-                    lblStatus.ForeColor = ColorTranslator.FromHtml("#224E8A");
+                    lblStatus.ForeColor = ColorInProgress;
                     break;
             }
 
-            pbProgress.ForeColor = ColorTranslator.FromHtml("#0E8948");
+            pbProgress.ForeColor = ColorCompleted;
 
             pbProgress.Value = percentage;
         }

@@ -40,7 +40,7 @@ namespace SolteRia
 	        new byte[] { 0x00, 0x80, 0xA3 },
 	        new byte[] { 0x00, 0x20, 0x4A }
 	    };
-        private static readonly HttpClient client = CreateHttpClient();
+        private static readonly HttpClient httpClient = CreateHttpClient();
         private string _info;
         private bool _wifiTypeDetected;
         private bool _disposed;
@@ -489,8 +489,8 @@ namespace SolteRia
             // Step 2: Check MAC OUI to detect Lantronix devices
             // Lantronix devices (like XPort) can answer discovery without a valid checksum
             // and are recognised by their MAC prefix (00:20:4A = Lantronix Inc.)
-            byte[] macBytes = new byte[6];
-            Buffer.BlockCopy(packet, PACKET_MAC_OFFSET, macBytes, 0, 6);
+            byte[] macBytes = new byte[PACKET_MAC_LENGTH];
+            Buffer.BlockCopy(packet, PACKET_MAC_OFFSET, macBytes, 0, PACKET_MAC_LENGTH);
 
             foreach (var prefix in LANTRONIX_OUI_PREFIXES)
             {
@@ -565,7 +565,6 @@ namespace SolteRia
                 packet[PACKET_PRODUCT_NUM_OFFSET_LOW],
                 packet[PACKET_PRODUCT_NUM_OFFSET_HIGH]
             }, 0);
-            var productNumberString = productNumber.ToString().PadLeft(4, ' ');
             var pieceNumber = BitConverter.ToUInt16(new byte[]
             {
                 packet[PACKET_PIECE_NUM_OFFSET_LOW],
@@ -581,7 +580,7 @@ namespace SolteRia
             try
             {
                 initialRequest.Headers.ConnectionClose = true;
-                HttpResponseMessage response = await client.SendAsync(initialRequest);
+                HttpResponseMessage response = await httpClient.SendAsync(initialRequest);
 
                 if (response.StatusCode == HttpStatusCode.Unauthorized)
                 {
@@ -594,7 +593,7 @@ namespace SolteRia
                         const string credentials = ":";
                         string credB64 = System.Convert.ToBase64String(System.Text.Encoding.ASCII.GetBytes(credentials));
                         request.Headers.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Basic", credB64);
-                        response = await client.SendAsync(request);
+                        response = await httpClient.SendAsync(request);
                     }
                 }
 
@@ -631,24 +630,24 @@ namespace SolteRia
                 }
 
                 // Try alternative path for some firmware versions
-                var url2 = "http://" + ip + portSuffix + "/cgi-bin/is.cgi";
-                using (HttpResponseMessage response2 = await GetWithAuthFallbackAsync(url2))
+                var cgiUrl = "http://" + ip + portSuffix + "/cgi-bin/is.cgi";
+                using (HttpResponseMessage cgiResponse = await GetWithAuthFallbackAsync(cgiUrl))
                 {
-                    if (response2.StatusCode == HttpStatusCode.OK)
+                    if (cgiResponse.StatusCode == HttpStatusCode.OK)
                     {
-                        string content2 = await response2.Content.ReadAsStringAsync();
-                        string parsedInfo = ParseXmlResponse(content2);
+                        string cgiContent = await cgiResponse.Content.ReadAsStringAsync();
+                        string parsedInfo = ParseXmlResponse(cgiContent);
                         if (IsCompleteIdentification(parsedInfo)) return parsedInfo;
                     }
                 }
 
                 // Check for LantronixXPort firmware loader
-                var url3 = "http://" + ip + portSuffix + "/index.html";
-                using (HttpResponseMessage response3 = await GetWithAuthFallbackAsync(url3))
+                var indexUrl = "http://" + ip + portSuffix + "/index.html";
+                using (HttpResponseMessage indexResponse = await GetWithAuthFallbackAsync(indexUrl))
                 {
-                    if (response3.StatusCode == HttpStatusCode.OK)
+                    if (indexResponse.StatusCode == HttpStatusCode.OK)
                     {
-                        string content = await response3.Content.ReadAsStringAsync();
+                        string content = await indexResponse.Content.ReadAsStringAsync();
                         if (content.ToLower().Contains("loader for zilog")) return "Firmware loader";
                     }
                 }
@@ -760,7 +759,6 @@ namespace SolteRia
 
                         byte[] buffer = new byte[HTTP_BUFFER_SIZE];
                         StringBuilder responseBuilder = new StringBuilder();
-                        int totalBytes = 0;
 
                         while (true)
                         {
@@ -769,7 +767,6 @@ namespace SolteRia
 
                             string chunk = Encoding.ASCII.GetString(buffer, 0, read);
                             responseBuilder.Append(chunk);
-                            totalBytes += read;
                         }
 
                         readDeadline.CancelAfter(Timeout.Infinite);
@@ -883,19 +880,17 @@ namespace SolteRia
                            discardPrivilegedNoticeAndScreen: false,
                            writeTimeoutMs: 3000))
                 {
-                    string stepResponse = await session.ReadUntilAsync(
+                    string response = await session.ReadUntilAsync(
                         TelnetSession.SetupPrompt,
                         5000,
                         "identification setup prompt");
-                    string response = stepResponse;
 
                     await session.WriteAsync("\r\n", "enter setup for identification");
 
-                    stepResponse = await session.ReadUntilAsync(
+                    response += await session.ReadUntilAsync(
                         TelnetSession.MenuPrompt,
                         5000,
                         "identification menu");
-                    response += stepResponse;
                     session.Dispose();
 
                     // Clean the response by removing empty lines
@@ -938,10 +933,9 @@ namespace SolteRia
                     {
                         string version = softwareMatch.Groups[1].Value;
                         var deviceName = await TryResolveDeviceNameAsync(ipAddress);
-                        string result = string.IsNullOrEmpty(deviceName)
+                        return string.IsNullOrEmpty(deviceName)
                             ? $"Unknown {version}"
                             : $"{deviceName} {version}";
-                        return result;
                     }
 
                     return "?";
