@@ -720,7 +720,7 @@ namespace SolteRia
             if (_macSortingActive)
                 ApplyMacSort();
             else
-                ApplyCurrentSort();  // Respects new sorting logic (custom or system)
+                ApplyCurrentSort();
         }
 
         private enum MacSortMode { ClassicAsc, ClassicDesc, LastByteAsc, LastByteDesc }
@@ -983,8 +983,7 @@ namespace SolteRia
             int imgHeight = 0;
             if (isSortCol && sortImage != null)
             {
-                int targetH = Math.Max(8, bounds.Height - 6);
-                imgHeight = targetH;
+                imgHeight = Math.Max(8, bounds.Height - 6);
                 float scale = (float)imgHeight / sortImage.Height;
                 imgWidth = (int)Math.Round(sortImage.Width * scale);
 

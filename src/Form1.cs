@@ -100,13 +100,13 @@ namespace SolteRia
 
             if (InvokeRequired)
             {
-                var eTaskCompletionSource = new TaskCompletionSource<bool>();
+                var completion = new TaskCompletionSource<bool>();
                 BeginInvoke(new Action(async () =>
                 {
-                    try { await SearchDevicesAsync(repeated); eTaskCompletionSource.TrySetResult(true); }
-                    catch (Exception ex) { eTaskCompletionSource.TrySetException(ex); }
+                    try { await SearchDevicesAsync(repeated); completion.TrySetResult(true); }
+                    catch (Exception ex) { completion.TrySetException(ex); }
                 }));
-                await eTaskCompletionSource.Task;
+                await completion.Task;
                 return;
             }
 
@@ -271,8 +271,7 @@ namespace SolteRia
                                 : "Connection could not be repaired"));
                         DeviceLogger.Info("ARP.Repair", result.Request.DeviceIp + ": " + message);
                     }
-                    var everythingRestoredResults = results.All(result => result.Success);
-                    everythingRestored = everythingRestoredResults &&
+                    everythingRestored = results.All(result => result.Success) &&
                         results.All(result => discovery.IsStillObserved(result.Request) &&
                             DataItem.IsCompleteIdentification(GetDeviceByIp(result.Request.DeviceIp)?.Info));
                     details = string.Join("\r\n", messages);
@@ -316,7 +315,7 @@ namespace SolteRia
         private DialogResult ShowArpRepairOffer(ArpRepairRequest[] requests,
             string interfaceName, IPAddress localIp)
         {
-            string text = $"Network adapter: {interfaceName}\r\nThis computer's IP address: {localIp}\r\n\r\n" +
+            string details = $"Network adapter: {interfaceName}\r\nThis computer's IP address: {localIp}\r\n\r\n" +
                 "The saved static ARP entries do not match the MAC addresses reported by these devices. " +
                 "Only the confirmed incorrect entries (including persistent entries) will be removed.\r\n\r\n" +
                 string.Join("\r\n\r\n", requests.Select(request => request.ToString()));
@@ -324,7 +323,7 @@ namespace SolteRia
                 "These devices were found, but Windows has saved connection information for a different device at the same IP address. This can prevent Device Finder from identifying or connecting to them.",
                 requests
                     .Select(request => request.DeviceIp)
-                    .ToArray(), text, true, requests))
+                    .ToArray(), details, true, requests))
                 return dialog.ShowDialog(this);
         }
 
@@ -1323,7 +1322,7 @@ namespace SolteRia
                             $"{method} / HTTP/1.0\r\nHost: {host}\r\nConnection: close\r\n\r\n");
                         var writeTask = stream.WriteAsync(request, 0, request.Length);
                         if (!await NetworkTask.WaitWithTimeoutAsync(
-                            writeTask, TCP_CONNECT_TIMEOUT,
+                            writeTask, HTTP_REQUEST_TIMEOUT,
                             () => client.Close(), $"HTTP write {host}:{port}"))
                             return false;
                         await writeTask;
@@ -1331,7 +1330,7 @@ namespace SolteRia
                         var responseBuffer = new byte[512];
                         var readTask = stream.ReadAsync(responseBuffer, 0, responseBuffer.Length);
                         if (!await NetworkTask.WaitWithTimeoutAsync(
-                            readTask, TCP_CONNECT_TIMEOUT,
+                            readTask, HTTP_REQUEST_TIMEOUT,
                             () => client.Close(), $"HTTP read {host}:{port}"))
                             return false;
                         int read = await readTask;
@@ -1361,7 +1360,7 @@ namespace SolteRia
             {
                 using (await TelnetSession.ReserveExternalClientAsync(host, CancellationToken.None))
                 {
-                    using (var process = Process.Start(new ProcessStartInfo("telnet.exe", host + " 9999") { UseShellExecute = true }))
+                    using (var process = Process.Start(new ProcessStartInfo("telnet.exe", host + " " + TelnetFactoryResetService.TelnetPort) { UseShellExecute = true }))
                     {
                         if (process == null)
                             throw new InvalidOperationException("The Telnet client process could not be tracked.");
@@ -1570,7 +1569,7 @@ namespace SolteRia
                     // Test if we can listen on this interface
                     try
                     {
-                        using (var testClient = new UdpClient(new IPEndPoint(ipAddress, 30718)))
+                        using (var testClient = new UdpClient(new IPEndPoint(ipAddress, DeviceDiscoveryService.UDP_PORT)))
                         {
                             // If successful, add to menu
                         }
@@ -1599,18 +1598,16 @@ namespace SolteRia
                     if (networkCategory == NetworkCategory.Public)
                         menuItem.ToolTipText = "Windows sees this network as 'Public'. The firewall may block device discovery and identification (ping/HTTP/Telnet) even though the device is reachable. See 'Selected interface details' for more information.";
 
-                    // Capture current ni variable to avoid closure issues
-                    var currentNi = ni;
                     menuItem.Click += (s, e) =>
                     {
-                        selectedInterface = currentNi;
+                        selectedInterface = ni;
 
                         // Update checkmarks on all interface menu items
                         foreach (var item in interfaceToolStripMenuItem.DropDownItems)
                         {
-                            if (item is ToolStripMenuItem menuItem2 && menuItem2.Tag is NetworkInterface)
+                            if (item is ToolStripMenuItem interfaceItem && interfaceItem.Tag is NetworkInterface)
                             {
-                                menuItem2.Checked = (menuItem2 == menuItem);
+                                interfaceItem.Checked = (interfaceItem == menuItem);
                             }
                         }
 
@@ -1660,7 +1657,7 @@ namespace SolteRia
                             menuItem.Checked = (ni.Id == savedInterface.Id);
                             if (menuItem.Checked)
                             {
-                                firstMenuItem = (ToolStripMenuItem)item;
+                                firstMenuItem = menuItem;
                             }
                         }
                     }
@@ -1716,7 +1713,7 @@ namespace SolteRia
                 titleText += $" - {selectedInterface.Name}";
             }
 
-            // Post-filter detection: even if the user deliberately selects a Public-network
+            // Even if the user deliberately selects a Public-network
             // interface from the menu, surface the firewall implications in the title bar.
             if (selectedInterface != null)
             {
@@ -1759,10 +1756,8 @@ namespace SolteRia
             }
 
             // Get first IPv4 address from the selected interface
-            var ipAddress = selectedInterface.GetIPProperties().UnicastAddresses
+            return selectedInterface.GetIPProperties().UnicastAddresses
                 .FirstOrDefault(addr => addr.Address.AddressFamily == AddressFamily.InterNetwork)?.Address;
-
-            return ipAddress;
         }
 
         public IPAddress GetSelectedNetworkInterfaceGateway()
@@ -1776,11 +1771,9 @@ namespace SolteRia
                 if (ipProps == null || ipProps.GatewayAddresses == null)
                     return null;
 
-                var gw = ipProps.GatewayAddresses
+                return ipProps.GatewayAddresses
                     .Select(g => g?.Address)
                     .FirstOrDefault(a => a != null && a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.Any.Equals(a));
-
-                return gw;
             }
             catch
             {
@@ -1914,7 +1907,7 @@ namespace SolteRia
 
         private void imgEditIp_Click(object sender, EventArgs e)
         {
-            // Use the same function as lblIp_Click (edit icon now next to lblIp)
+            // Same action as lblIp_Click
             OpenAssignIpForm(true);
         }
 
@@ -2061,7 +2054,7 @@ namespace SolteRia
                 var context = new[]
                 { new KeyValuePair<string, string>("Device IP", host),
                   new KeyValuePair<string, string>("Device MAC", macAddress),
-                  new KeyValuePair<string, string>("Telnet port", "9999"),
+                  new KeyValuePair<string, string>("Telnet port", TelnetFactoryResetService.TelnetPort.ToString()),
                   new KeyValuePair<string, string>("Selected local IP", GetSelectedNetworkInterfaceIP()?.ToString() ?? "Unknown"),
                   new KeyValuePair<string, string>("Selected gateway", GetSelectedNetworkInterfaceGateway()?.ToString() ?? "Unknown") };
                 using (var operationLog = DeviceOperationLogger.Begin(operation, context))
@@ -2270,8 +2263,7 @@ namespace SolteRia
 
             foreach (var port in portsToTry)
             {
-                bool isHttp = await IsHttpServerAsync(host, port);
-                if (isHttp)
+                if (await IsHttpServerAsync(host, port))
                 {
                     string url = $"http://{host}:{port}";
                     ProcessStartInfo psi = new ProcessStartInfo
