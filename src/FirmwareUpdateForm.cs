@@ -905,13 +905,13 @@ namespace SolteRia
                         pbProgress.Value = 0;
                         AppendLog("Upload result: PnMismatchHard (exit 7) — firmware PN does not match device PN");
 
-                        string productMissMessage = !string.IsNullOrWhiteSpace(uploadMessage)
+                        string pnMismatchMessage = !string.IsNullOrWhiteSpace(uploadMessage)
                             ? uploadMessage
                             : "Firmware is not intended for this device (product number mismatch). Upload cannot proceed.";
-                        SetStatus(productMissMessage, ColorError);
-                        AppendUploadFailed(productMissMessage);
+                        SetStatus(pnMismatchMessage, ColorError);
+                        AppendUploadFailed(pnMismatchMessage);
                         MessageBox.Show(this,
-                            productMissMessage,
+                            pnMismatchMessage,
                             "Product Number Mismatch",
                             MessageBoxButtons.OK,
                             MessageBoxIcon.Error);
@@ -983,7 +983,6 @@ namespace SolteRia
 
                             UploadResponse retryResult = await _uploader.UploadAsync(_selectedFilePath, _targetIp, CreateUploadOptions(skipPnCheck: true), _cts.Token);
                             FwUploadResult retryResultCode = retryResult.Code;
-                            string retryMessage = retryResult.Message;
 
                             AppendLog($"Upload result (skip-pn-check): {retryResultCode}");
                             AppendFinalUploadResult(retryResult);
