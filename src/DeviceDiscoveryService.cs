@@ -204,28 +204,27 @@ namespace SolteRia
                 if (skipByte && i == skipByteIndex) continue;
                 sum += data[i];
             }
-            sum = (byte)(0xFF - sum);
-            return sum;
+            return (byte)(0xFF - sum);
         }
 
         /// <summary>
-        /// Calculates the host bits length based on the subnet mask.
+        /// Calculates the prefix length (leading one bits) of the subnet mask.
         /// </summary>
-        public static byte CalculateHostBits(IPAddress mask)
+        public static byte CalculatePrefixLength(IPAddress mask)
         {
             if (mask == null) return 24;
 
-            byte[] ipBytes = mask.GetAddressBytes();
-            Array.Reverse(ipBytes);
-            uint rev = BitConverter.ToUInt32(ipBytes, 0);
+            byte[] maskBytes = mask.GetAddressBytes();
+            Array.Reverse(maskBytes);
+            uint maskBits = BitConverter.ToUInt32(maskBytes, 0);
 
-            int c = 0;
+            int prefixLength = 0;
             for (int i = 31; i >= 0; i--)
             {
-                if ((rev & (1 << i)) == 0) break;
-                c++;
+                if ((maskBits & (1 << i)) == 0) break;
+                prefixLength++;
             }
-            return (byte)c;
+            return (byte)prefixLength;
         }
 
         // --- Internal Methods ---
@@ -255,9 +254,9 @@ namespace SolteRia
                                 {
                                     byte[] respMac = new byte[6];
                                     Array.Copy(data, 5, respMac, 0, 6);
-                                    var pyhsRespMac = new PhysicalAddress(respMac);
+                                    var responseMacAddress = new PhysicalAddress(respMac);
 
-                                    if (pyhsRespMac.Equals(_expectedMacAddress))
+                                    if (responseMacAddress.Equals(_expectedMacAddress))
                                     {
                                         _ipAssignmentTcs.TrySetResult((true, "Address assigned successfully."));
                                         continue;
@@ -273,8 +272,8 @@ namespace SolteRia
                         {
                             byte[] respMac = new byte[6];
                             System.Array.Copy(data, 4, respMac, 0, 6);
-                            var pyhsRespMac = new PhysicalAddress(respMac);
-                            if (pyhsRespMac.Equals(_expectedMacAddress))
+                            var responseMacAddress = new PhysicalAddress(respMac);
+                            if (responseMacAddress.Equals(_expectedMacAddress))
                             {
                                 _ipAssignmentTcs.TrySetResult((true, "Lantronix device acknowledged IP configuration."));
                                 continue;

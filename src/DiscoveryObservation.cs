@@ -278,8 +278,8 @@ namespace SolteRia
             using (var client = new System.Net.Sockets.UdpClient(new IPEndPoint(IPAddress.Parse(request.LocalIp), 0)))
             {
                 client.EnableBroadcast = true;
-                byte[] request30718 = new byte[] { 0, 0, 0, 0xF6 };
-                client.Send(request30718, request30718.Length, new IPEndPoint(IPAddress.Broadcast, 30718));
+                byte[] discoveryProbe = new byte[] { 0, 0, 0, 0xF6 };
+                client.Send(discoveryProbe, discoveryProbe.Length, new IPEndPoint(IPAddress.Broadcast, DeviceDiscoveryService.UDP_PORT));
                 var found = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 DateTime end = DateTime.UtcNow.AddSeconds(2);
                 while (DateTime.UtcNow < end)

@@ -195,7 +195,7 @@ namespace SolteRia
             {
                 client.EnableBroadcast = true;
                 byte[] discovery = { 0, 0, 0, 0xf6 };
-                client.Send(discovery, discovery.Length, new IPEndPoint(IPAddress.Broadcast, 30718));
+                client.Send(discovery, discovery.Length, new IPEndPoint(IPAddress.Broadcast, DeviceDiscoveryService.UDP_PORT));
                 var deadline = DateTime.UtcNow.AddSeconds(2);
                 while (DateTime.UtcNow < deadline)
                 {

@@ -29,8 +29,8 @@ namespace SolteRia.Lantronix
     /// </summary>
     internal static class LantronixIpConfigurator
     {
-        internal static PhysicalAddress SameMac(PhysicalAddress m)
-            => new PhysicalAddress(m.GetAddressBytes());
+        internal static PhysicalAddress CopyMac(PhysicalAddress mac)
+            => new PhysicalAddress(mac.GetAddressBytes());
 
         private sealed class DeviceInfo
         {
@@ -169,7 +169,7 @@ namespace SolteRia.Lantronix
         {
             if (mac == null) throw new ArgumentNullException(nameof(mac));
 
-            var target = LantronixIpConfigurator.SameMac(mac);
+            var target = LantronixIpConfigurator.CopyMac(mac);
             var validatedLocalIp = ValidateLocalIp(localIp);
 
             try
@@ -198,7 +198,7 @@ namespace SolteRia.Lantronix
                                 byte[] payload = udp.Receive(ref ep);
                                 var dev = ParseDiscoveryFrame(payload, ep.Address);
                                 if (dev == null) continue;
-                                if (LantronixIpConfigurator.SameMac(dev.Mac).Equals(target))
+                                if (LantronixIpConfigurator.CopyMac(dev.Mac).Equals(target))
                                     return dev;
                             }
                             catch (SocketException) { break; }
@@ -283,15 +283,14 @@ namespace SolteRia.Lantronix
 
             // Subnet mask -> number of host bits, stored at offset 10.
             // Counts the leading one bits of the mask.
-            uint maskBase = BitConverter.ToUInt32(subnetMask.GetAddressBytes().Reverse().ToArray(), 0);
+            uint maskBits = BitConverter.ToUInt32(subnetMask.GetAddressBytes().Reverse().ToArray(), 0);
             int prefix = 0;
             for (int i = 31; i >= 0; i--)
             {
-                if ((maskBase & (1u << i)) == 0) break;
+                if ((maskBits & (1u << i)) == 0) break;
                 prefix++;
             }
-            byte cidrFlags = (byte)(32 - prefix);
-            frame[10] = cidrFlags;
+            frame[10] = (byte)(32 - prefix);
 
             Buffer.BlockCopy(gateway.GetAddressBytes(), 0, frame, 16, 4);
 
@@ -574,9 +573,9 @@ namespace SolteRia.Lantronix
                         return (false, "The requested IP has a persistent ARP entry. No entry was overwritten.", false);
                     if (ArpHelper.TryGetArpEntry(newIp, index, out var existingMac, out var staticEntry))
                     {
-                        string owner = staticEntry ? "static" : "dynamic";
+                        string entryType = staticEntry ? "static" : "dynamic";
                         return (false,
-                            $"The requested IP already has an ARP entry ({existingMac}, {owner}). No entry was overwritten. Check for an IP conflict before retrying.",
+                            $"The requested IP already has an ARP entry ({existingMac}, {entryType}). No entry was overwritten. Check for an IP conflict before retrying.",
                             false);
                     }
                 }
@@ -814,9 +813,7 @@ namespace SolteRia.Lantronix
                 bool allowElevation = true,
                 IPAddress localIp = null)
         {
-            var networkInfo = GetLocalNetworkInfo(localIp);
-            var routeLocalIp = networkInfo.localIp;
-            var routeLocalMask = networkInfo.localMask;
+            var (routeLocalIp, routeLocalMask) = GetLocalNetworkInfo(localIp);
             if (routeLocalIp == null || routeLocalMask == null)
             {
                 return (false, "Vybrané síťové rozhraní již není dostupné. Vyberte aktivní rozhraní a operaci opakujte.", false, false);
